@@ -66,8 +66,9 @@ namespace KBpRotbeBD
             g_valueA = valueA;
             g_valueB = valueB;
                   
-            // Every call replaces the channel. The previous channel is neither closed nor aborted
-            // here.
+            // Every call replaces the channel and aborts the previous one, which may be faulted.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
         }
 
@@ -101,14 +102,11 @@ namespace KBpRotbeBD
 
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
+                // The server may have applied the delta before the timeout, so it is not sent again.
                 InicializaServer();
-                result = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                    return DBNull.Value;
-
-                return result;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -334,7 +332,7 @@ namespace KBpRotbeBD
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return -1;
             }
             catch (Exception ex)
             {
@@ -542,15 +540,11 @@ namespace KBpRotbeBD
 
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
+                // The server may have run the statement before the timeout, so it is not sent again.
                 InicializaServer();
-                
-                paramEjecutarSQL = (object[])pDataIN;
-                int result = com.EjecutarSQL(paramEjecutarSQL, out paramEjecutarSQLOut, out pStError);
-                pDataOUT = paramEjecutarSQLOut;
-
-                return result;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
@@ -560,7 +554,7 @@ namespace KBpRotbeBD
 
         /// <summary>
         /// A faulted channel must be aborted, because Close on a faulted channel throws. Only the
-        /// current channel is released; channels replaced by Set_Appserver are not released here.
+        /// current channel is released here; Set_Appserver aborts the channels it replaces.
         /// </summary>
         public void Dispose()
         {

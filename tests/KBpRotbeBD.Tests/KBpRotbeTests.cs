@@ -204,15 +204,20 @@ namespace KBpRotbeBD.Tests
 			ServiceHost idleHost = AppServerService.Open(idleServer, Service, 1);
 			try
 			{
-				KBpRotbe records = Login(idleServer), updates = Login(idleServer), sql = Login(idleServer), date = Login(idleServer);
+				KBpRotbe records = Login(idleServer), updates = Login(idleServer), sql = Login(idleServer), date = Login(idleServer), login = Login(idleServer);
 				Thread.Sleep(1500);
 				Assert.Contains("C3\tAgro Sur", Records(records, "CLIENTES"));
 				int errors;
-				object ownerData = null, rows;
+				object ownerData = null, rows, user;
 				string error;
+				// Mono reports the dropped session as a timeout: a write is then reported, not sent again,
+				// and the next call runs once on the new session.
+				Assert.Contains("ingrese nuevamente", Assert.Throws<COMException>(() => updates.AS_ApplyUpdates("CLIENTES", Packet("D1\tReconectado"), -1, out errors, ref ownerData)).Message);
 				Assert.Equal(DBNull.Value, updates.AS_ApplyUpdates("CLIENTES", Packet("D1\tReconectado"), -1, out errors, ref ownerData));
+				Assert.Contains("ingrese nuevamente", Assert.Throws<COMException>(() => sql.EjecutarSQL(new object[] { "SELECT 1" }, out rows, out error)).Message);
 				Assert.Equal(0, sql.EjecutarSQL(new object[] { "SELECT NOMBRE FROM CLIENTES WHERE CODIGO = 'D1'" }, out rows, out error));
 				Assert.Equal(new object[] { new object[] { "Reconectado" } }, (object[])rows);
+				Assert.NotEqual(0, login.ProgramLogin(new object[] { "ADMIN", "admin123" }, out user, out error));
 				Assert.Contains("ingrese nuevamente", Assert.Throws<COMException>(() => date.BuscarFechaServidor()).Message);
 			}
 			finally
