@@ -11,7 +11,7 @@ namespace KBpRotbeBD
 	[Guid("BE51C7E9-8417-42A7-A830-AC80771875F5")]
 	public interface IKBpRotbe
 	{ 
-		void Set_Appserver(string valueA, string valueB);
+		void Set_Appserver(string server, string service);
 		int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 		int Generic(object pDataIN, out object pDataOUT);
 		DateTime BuscarFechaServidor();
@@ -34,8 +34,8 @@ namespace KBpRotbeBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_server;
+        private string g_service;
 
         /// <summary>
         /// User-facing text used for timeouts (and some communication errors) in place of the
@@ -54,22 +54,22 @@ namespace KBpRotbeBD
             // Rebuilds the channel from the last saved endpoint values, then logs in again with
             // the last login input. A faulted session channel can't be reused, and the new session
             // starts unauthenticated, so both steps must run in this order before any retry.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_server, g_service);
             // A nonzero login result is turned into a COM error carrying the service's error text.
             // The retry that follows never runs against an unauthenticated session.
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) != 0)
                 throw new COMException(g_Txterror);
         }
 
-         public void Set_Appserver(string valueA, string valueB)
+         public void Set_Appserver(string server, string service)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = server;
+            g_service = service;
                   
             // Every call replaces the channel and aborts the previous one, which may be faulted.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<ServiceReference.IAppServerService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IAppServerService>(server, service).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
