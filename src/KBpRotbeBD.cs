@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.ServiceModel;
 using Midas;
 using KactusDiscovery;
-using System.Security.Principal;
 
 namespace KBpRotbeBD
 {
@@ -83,7 +82,7 @@ namespace KBpRotbeBD
 			{
                 // A null result is mapped to DBNull.Value, so the COM caller gets a variant it can
                 // test for, not a null reference.
-                result= (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                result= com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (result == null)
                     return DBNull.Value;
 
@@ -96,7 +95,7 @@ namespace KBpRotbeBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                result = (object)com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (result == null)
                     return DBNull.Value;
 
@@ -126,14 +125,13 @@ namespace KBpRotbeBD
                 Params = "";
 
             // Only a real object[] passes through unchanged. Any other value, including a single
-            // scalar, is wrapped as a one-element array. The DBNull check here is redundant, since
-            // DBNull is never an object[].
-            object[] parametros = Params is object[] && !(Params is DBNull) ? (object[])Params : new object[] { Params };
+            // scalar, is wrapped as a one-element array.
+            object[] parametros = Params is object[] ? (object[])Params : new object[] { Params };
 
 			object result;
 			try
 			{
-                result = (object)com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
                 // The ref Params given back to the caller is always reset to an empty string. Any
                 // parameter values returned by the service are not copied back.
                 Params = "";
@@ -146,14 +144,14 @@ namespace KBpRotbeBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                result = (object)com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
                 Params = "";
                 return result;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                result = (object)com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
+                result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parametros, ref OwnerData);
                 Params = "";
                 return result;
             }
@@ -263,7 +261,7 @@ namespace KBpRotbeBD
             {
                 InicializaServer();
 
-                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData); ;
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException ex)
             {
@@ -307,10 +305,9 @@ namespace KBpRotbeBD
                 // reconnects will replay.
                 g_data_in = p_data_in;
 
-                object[] paramProgramLogin = (object[])p_data_in;
                 object[] paramProgramLoginOut;
 
-                int result = com.ProgramLogin(paramProgramLogin, out paramProgramLoginOut, out p_txtError);
+                int result = com.ProgramLogin((object[])p_data_in, out paramProgramLoginOut, out p_txtError);
                 p_data_out = paramProgramLoginOut;
 
                 return result;
@@ -433,10 +430,9 @@ namespace KBpRotbeBD
 		{
 			  try
 			  {
-                object[] paramBuscarPathProgramaArreglo = (object[])pArrPrograma;
                 object[] paramBuscarPathProgramaArregloOut;
 
-                com.BuscarPathProgramaArreglo(paramBuscarPathProgramaArreglo, pStParams, pStTipUsua, pStCodUsua, out paramBuscarPathProgramaArregloOut);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out paramBuscarPathProgramaArregloOut);
                 pDataOUT = paramBuscarPathProgramaArregloOut;
 			  }
 			catch (FaultException ex)
@@ -461,10 +457,7 @@ namespace KBpRotbeBD
         {
 			try
 			{
-                object[] paramGenerarRMT = (object[])pDataIN;
-                int result = com.GenerarRMT(paramGenerarRMT);
-
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
 			}
 			catch (FaultException ex)
 			{
@@ -488,8 +481,7 @@ namespace KBpRotbeBD
 		{
 			try
 			{
-                object[] paramAsignaEmpresa = (object[])pDataIN;
-                com.AsignaEmpresa(paramAsignaEmpresa);
+                com.AsignaEmpresa((object[])pDataIN);
 			}
 			catch (FaultException ex)
 			{
@@ -511,13 +503,11 @@ namespace KBpRotbeBD
  
 		public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
 		{
-            object[] paramEjecutarSQL;
             object[] paramEjecutarSQLOut;
 
             try
             {
-                paramEjecutarSQL = (object[])pDataIN;
-                int result = com.EjecutarSQL(paramEjecutarSQL, out paramEjecutarSQLOut, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out paramEjecutarSQLOut, out pStError);
                 pDataOUT = paramEjecutarSQLOut;
 
                 return result;
@@ -534,8 +524,7 @@ namespace KBpRotbeBD
                 // twice.
                 InicializaServer();
 
-                paramEjecutarSQL = (object[])pDataIN;
-                int result = com.EjecutarSQL(paramEjecutarSQL, out paramEjecutarSQLOut, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out paramEjecutarSQLOut, out pStError);
                 pDataOUT = paramEjecutarSQLOut;
 
                 return result;
